@@ -8,6 +8,7 @@ using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.UI;
+using StatusBar = Rhino.UI.StatusBar;
 using RHINO2IFC.Export;
 
 namespace RHINO2IFC
