@@ -204,7 +204,6 @@ namespace RHINO2IFC.Tests
         public void ExportTakesTheHeaderFromIfcPropertiesAndOnlyTheWhitelistedProperties()
         {
             Reset(Model("props.3dm", Sample));
-            Directory.CreateDirectory(MeshSettings.ConfigFolder);
             File.WriteAllLines(Path.Combine(MeshSettings.ConfigFolder, "PropertiesSettings.csv"), new[] { "PropertyWhitelist;material" });
             File.WriteAllLines(Path.Combine(MeshSettings.ConfigFolder, "IfcProperties.csv"), new[] { "desc;Tower B", "site;North plot", "building;", "storey;" });
             var ifc = File.ReadAllText(IfcOf(Run("RHINO2IFC", "all\n")));

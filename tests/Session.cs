@@ -30,6 +30,7 @@ namespace RHINO2IFC.Tests
                 throw new InvalidOperationException("run the tests with test.runsettings");
             foreach (var dir in new[] { Output, MeshSettings.ConfigFolder })
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Directory.CreateDirectory(MeshSettings.ConfigFolder);
             if (Host.Commands.Count == 0) Host.LoadPlugIn(typeof(RHINO2IFCPlugIn).Assembly);
             RhinoDoc.ActiveDoc = modelPath == null ? new RhinoDoc() : RhinoDoc.OpenHeadless(modelPath);
         }
