@@ -56,6 +56,7 @@ namespace RHINO2IFC.Tests
             var obj = File.ReadAllLines(Path.ChangeExtension(IfcOf(history), ".obj"));
             Assert.Contains("o Wall_A_1", obj);
             Assert.Contains(obj, l => l.StartsWith("f "));
+            Assert.Equal(2, obj.Count(l => l.StartsWith("l ")));
             Assert.Contains("newmtl", File.ReadAllText(Path.ChangeExtension(IfcOf(history), ".mtl")));
         }
 

@@ -127,7 +127,7 @@ namespace RHINO2IFC
                     else result.SkippedEntities++;
                     break;
                 case EntityKind.Wireframe:
-                    if (WriteWireframeEntity((CurveObject)obj, partName, props, propertyWhitelist, writer))
+                    if (WriteWireframeEntity((CurveObject)obj, partName, props, propertyWhitelist, writer, objWriter))
                     {
                         result.ExportedWireframes++;
                         result.ExportedEntities++;
@@ -240,12 +240,15 @@ namespace RHINO2IFC
             }
         }
 
-        private static bool WriteWireframeEntity(CurveObject curveObj, string label, Dictionary<string, string> props, HashSet<string> propertyWhitelist, IfcWriter writer)
+        private static bool WriteWireframeEntity(CurveObject curveObj, string label, Dictionary<string, string> props, HashSet<string> propertyWhitelist, IfcWriter writer, ObjWriter objWriter)
         {
             var points = SampleCurve(curveObj.CurveGeometry);
             // One point cannot form a polyline, so such curves are reported as not written.
             if (points.Count < 2) return false;
             writer.WriteWireframe(label, props, points, propertyWhitelist);
+            // The OBJ preview shows the same polyline.
+            objWriter.BeginEntity(label, props);
+            objWriter.WritePolyline(points);
             return true;
         }
 
