@@ -64,7 +64,7 @@ namespace Rhino
         /// <summary>Reads a .3dm file without showing it; null when it can't be read.</summary>
         public static RhinoDoc OpenHeadless(string path)
         {
-            var model = N.FileIO.File3dm.Read(path);
+            var model = System.IO.File.Exists(path) ? N.FileIO.File3dm.Read(path) : null;
             return model == null ? null : new RhinoDoc(model, path);
         }
 
