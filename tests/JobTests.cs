@@ -128,13 +128,14 @@ namespace RHINO2IFC.Tests
         {
             Reset();
             var root = Path.GetDirectoryName(Model(Path.Combine("tree", "sub", "inner.3dm"), Sample));
+            Model(Path.Combine("tree", "other", "inner.3dm"), Sample);
             Model(Path.Combine("tree", "outer.3dm"), Sample);
             root = Path.GetDirectoryName(root);
             string[] listed = null;
             string done = null, status = null;
             Run("RHINO2IFCBatchFolder", "",
                 ChooseFolder(root),
-                Dialog("Talledex RHINO2IFC — Folder batch (2 model(s) found)", f =>
+                Dialog("Talledex RHINO2IFC — Folder batch (3 model(s) found)", f =>
                 {
                     var list = All<CheckedListBox>(f).Single();
                     listed = list.Items.Cast<object>().Select(i => i.ToString()).ToArray();
@@ -144,10 +145,12 @@ namespace RHINO2IFC.Tests
                 MessageBox(text => done = text),
                 Dialog("Talledex RHINO2IFC — Folder batch", f => { status = All<Label>(f).Last().Text; Press(f, "Close"); }));
 
-            Assert.Equal(new[] { "outer.3dm", Path.Combine("sub", "inner.3dm") }, listed.OrderByDescending(l => l.Length == 9));
-            Assert.Contains("Done — 1 ok, 0 failure(s).", done);
-            Assert.StartsWith("1/1 — inner — 5 object(s)", status);
-            Assert.Equal("inner", Path.GetFileNameWithoutExtension(Directory.GetFiles(Output, "*.ifc").Single()).Split('_')[1]);
+            Assert.Equal(new[] { Path.Combine("other", "inner.3dm"), "outer.3dm", Path.Combine("sub", "inner.3dm") }, listed.OrderBy(l => l, StringComparer.Ordinal));
+            Assert.Contains("Done — 2 ok, 0 failure(s).", done);
+            Assert.StartsWith("2/2 — inner — 5 object(s)", status);
+            // The same file name in two subfolders gives two outputs, the second one's with "_2".
+            Assert.Equal(new[] { "inner", "inner_2" }, Directory.GetFiles(Output, "*.ifc")
+                .Select(f => Regex.Replace(Path.GetFileNameWithoutExtension(f), @"^RHINO2IFC_|_\d{8}_\d{6}$", "")).OrderBy(n => n));
 
             var empty = Path.Combine(Home, "models", "empty");
             Directory.CreateDirectory(empty);

@@ -24,6 +24,7 @@ namespace RHINO2IFC.Tests
             var face = new[] { new ExportPoint(0, 0, 0), new ExportPoint(1000, 0, 0), new ExportPoint(1000, 2000, 3000) };
             ifc.WriteSolid("Slab 'A'", props, new[] { face, new[] { face[0], face[1] } }, new ExportColor(255, 0, 0), null, obj);
             ifc.WriteWireframe("Edge", new Dictionary<string, string>(), new[] { face[0], face[2] }, new HashSet<string>());
+            ifc.WriteAnnotation("Nº 1", new Dictionary<string, string>(), face[1], @"C:\plans", null);
             ifc.WriteFooter();
             obj.WritePolyline(new[] { face[1], face[2] });
             obj.BeginEntity("Slab 2", null);
@@ -37,6 +38,8 @@ namespace RHINO2IFC.Tests
             Assert.Single(ifc.Lines, l => l.Contains("=IFCFACE("));
             Assert.Contains(ifc.Lines, l => l.EndsWith("=IFCCARTESIANPOINT((1.000000,2.000000,3.000000));"));
             Assert.Single(ifc.Lines, l => System.Text.RegularExpressions.Regex.IsMatch(l, @"=IFCPOLYLINE\(\(#\d+,#\d+\)\);$"));
+            // IFC2X3's IfcAnnotation has seven attributes; a backslash is doubled, a letter past ASCII encoded.
+            Assert.Single(ifc.Lines, l => System.Text.RegularExpressions.Regex.IsMatch(l, @"=IFCANNOTATION\('[^']{22}',#7,'N\\X2\\00BA\\X0\\ 1','C:\\\\plans',\$,#\d+,#\d+\);$"));
             Assert.Equal("END-ISO-10303-21;", ifc.Lines.Last());
             // Y-up swap, indices global to the file, one material a colour.
             Assert.Contains("v 1.000000 3.000000 -2.000000", obj.ObjLines);

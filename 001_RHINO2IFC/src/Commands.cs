@@ -295,6 +295,7 @@ namespace RHINO2IFC
             // this run.
             int? entityCap = AppLicense.Limits.MaxEntitiesPerExport, maxFiles = AppLicense.Limits.MaxBatchFiles;
             int n = 0;
+            var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var modelPath in modelFiles)
             {
                 n++;
@@ -321,8 +322,12 @@ namespace RHINO2IFC
                     Directory.CreateDirectory(OutputFolder);
                     // The model's base name serves both as the suffix and as the original name. So
                     // batch outputs read either "Plano.ifc" or
-                    // "RHINO2IFC_Plano_20240101_120000.ifc", depending on UseOriginalFilename.
-                    MakeOutputPaths(baseName, baseName, meshSettings, out string path, out string objPath, out string mtlPath);
+                    // "RHINO2IFC_Plano_20240101_120000.ifc", depending on UseOriginalFilename. A
+                    // name already used in this batch (same file name in another subfolder) gets
+                    // "_2", "_3"... so that no model's outputs overwrite another's.
+                    string outName = baseName;
+                    for (int k = 2; !usedNames.Add(outName); k++) outName = baseName + "_" + k;
+                    MakeOutputPaths(outName, outName, meshSettings, out string path, out string objPath, out string mtlPath);
                     var r = ExportEngine.RunExport(doc, objs, meshSettings, typeSettings, ifcProps, propWhitelist, path, objPath, mtlPath, entityCap, ProgressSink);
                     string okLine = $"{baseName} — {r.ExportedEntities} object(s), {r.SkippedEntities} skipped.";
                     Log($"RHINO2IFC (batch): {okLine} {objPath}");

@@ -58,7 +58,7 @@ namespace RHINO2IFC
                 }
                 else if (obj != null)
                 {
-                    ProcessEntity(doc, obj, meshSettings, typeSettings, propertyWhitelist, writer, objWriter, result, 0);
+                    ProcessEntity(doc, obj, meshSettings, typeSettings, propertyWhitelist, writer, objWriter, result, 0, Transform.Identity);
                 }
 
                 StatusBar.UpdateProgressMeter(1, false);
@@ -88,7 +88,7 @@ namespace RHINO2IFC
         }
 
         private static void ProcessEntity(RhinoDoc doc, RhinoObject obj, MeshSettings meshSettings, EntityTypeSettings typeSettings, HashSet<string> propertyWhitelist,
-            IfcWriter writer, ObjWriter objWriter, ExportResult result, int depth)
+            IfcWriter writer, ObjWriter objWriter, ExportResult result, int depth, Transform xform)
         {
             // Stops runaway recursion through nested blocks; an over-deep object counts as one
             // skip.
@@ -119,7 +119,7 @@ namespace RHINO2IFC
                     result.SkippedEntities++;
                     break;
                 case EntityKind.Solid:
-                    if (WriteSolidEntity(doc, obj, partName, props, meshSettings, propertyWhitelist, writer, objWriter))
+                    if (WriteSolidEntity(doc, obj, partName, props, meshSettings, propertyWhitelist, writer, objWriter, xform))
                     {
                         result.ExportedSolids++;
                         result.ExportedEntities++;
@@ -127,7 +127,7 @@ namespace RHINO2IFC
                     else result.SkippedEntities++;
                     break;
                 case EntityKind.Wireframe:
-                    if (WriteWireframeEntity((CurveObject)obj, partName, props, propertyWhitelist, writer, objWriter))
+                    if (WriteWireframeEntity((CurveObject)obj, partName, props, propertyWhitelist, writer, objWriter, xform))
                     {
                         result.ExportedWireframes++;
                         result.ExportedEntities++;
@@ -135,7 +135,7 @@ namespace RHINO2IFC
                     else result.SkippedEntities++;
                     break;
                 case EntityKind.Annotation:
-                    if (WriteAnnotationEntity(obj, partName, props, propertyWhitelist, writer))
+                    if (WriteAnnotationEntity(obj, partName, props, propertyWhitelist, writer, xform))
                     {
                         result.ExportedAnnotations++;
                         result.ExportedEntities++;
@@ -152,11 +152,14 @@ namespace RHINO2IFC
                         var anyExported = false;
                         if (parts != null)
                         {
-                            foreach (var part in parts)
+                            for (int i = 0; i < parts.Length; i++)
                             {
+                                var part = parts[i];
                                 if (part == null) continue;
                                 anyExported = true;
-                                ProcessEntity(doc, part, meshSettings, typeSettings, propertyWhitelist, writer, objWriter, result, depth + 1);
+                                // Parts stand in block coordinates; their own transform, after the
+                                // one that placed this block, puts them in the model.
+                                ProcessEntity(doc, part, meshSettings, typeSettings, propertyWhitelist, writer, objWriter, result, depth + 1, xform * childTransforms[i]);
                             }
                         }
                         // A block with no parts counts as one skip; a block with parts adds only
@@ -168,7 +171,7 @@ namespace RHINO2IFC
             }
         }
 
-        private static bool WriteSolidEntity(RhinoDoc doc, RhinoObject obj, string label, Dictionary<string, string> props, MeshSettings settings, HashSet<string> propertyWhitelist, IfcWriter writer, ObjWriter objWriter)
+        private static bool WriteSolidEntity(RhinoDoc doc, RhinoObject obj, string label, Dictionary<string, string> props, MeshSettings settings, HashSet<string> propertyWhitelist, IfcWriter writer, ObjWriter objWriter, Transform xform)
         {
             Color color;
             // The fallback colour is a neutral mid grey, RGB 180,180,180, used when the draw
@@ -208,8 +211,8 @@ namespace RHINO2IFC
                     var f = mesh.Faces[i];
                     // Quads keep four vertices; triangles give three-point faces.
                     var quad = f.IsQuad
-                        ? new[] { ToExportPoint(mesh.Vertices[f.A]), ToExportPoint(mesh.Vertices[f.B]), ToExportPoint(mesh.Vertices[f.C]), ToExportPoint(mesh.Vertices[f.D]) }
-                        : new[] { ToExportPoint(mesh.Vertices[f.A]), ToExportPoint(mesh.Vertices[f.B]), ToExportPoint(mesh.Vertices[f.C]) };
+                        ? new[] { ToExportPoint(xform, mesh.Vertices[f.A]), ToExportPoint(xform, mesh.Vertices[f.B]), ToExportPoint(xform, mesh.Vertices[f.C]), ToExportPoint(xform, mesh.Vertices[f.D]) }
+                        : new[] { ToExportPoint(xform, mesh.Vertices[f.A]), ToExportPoint(xform, mesh.Vertices[f.B]), ToExportPoint(xform, mesh.Vertices[f.C]) };
                     faces.Add(quad);
                 }
             }
@@ -240,9 +243,9 @@ namespace RHINO2IFC
             }
         }
 
-        private static bool WriteWireframeEntity(CurveObject curveObj, string label, Dictionary<string, string> props, HashSet<string> propertyWhitelist, IfcWriter writer, ObjWriter objWriter)
+        private static bool WriteWireframeEntity(CurveObject curveObj, string label, Dictionary<string, string> props, HashSet<string> propertyWhitelist, IfcWriter writer, ObjWriter objWriter, Transform xform)
         {
-            var points = SampleCurve(curveObj.CurveGeometry);
+            var points = SampleCurve(curveObj.CurveGeometry, xform);
             // One point cannot form a polyline, so such curves are reported as not written.
             if (points.Count < 2) return false;
             writer.WriteWireframe(label, props, points, propertyWhitelist);
@@ -252,15 +255,15 @@ namespace RHINO2IFC
             return true;
         }
 
-        private static List<ExportPoint> SampleCurve(Curve curve)
+        private static List<ExportPoint> SampleCurve(Curve curve, Transform xform)
         {
             var result = new List<ExportPoint>();
             if (curve == null) return result;
             // Straight lines need only their two end points.
             if (curve is LineCurve)
             {
-                result.Add(ToExportPoint(curve.PointAtStart));
-                result.Add(ToExportPoint(curve.PointAtEnd));
+                result.Add(ToExportPoint(xform * curve.PointAtStart));
+                result.Add(ToExportPoint(xform * curve.PointAtEnd));
                 return result;
             }
 
@@ -270,19 +273,19 @@ namespace RHINO2IFC
                 var parameters = curve.DivideByCount(WireframeSamples, true);
                 if (parameters == null || parameters.Length < 2)
                 {
-                    result.Add(ToExportPoint(curve.PointAtStart));
-                    result.Add(ToExportPoint(curve.PointAtEnd));
+                    result.Add(ToExportPoint(xform * curve.PointAtStart));
+                    result.Add(ToExportPoint(xform * curve.PointAtEnd));
                     return result;
                 }
-                foreach (var t in parameters) result.Add(ToExportPoint(curve.PointAt(t)));
+                foreach (var t in parameters) result.Add(ToExportPoint(xform * curve.PointAt(t)));
             }
             catch
             {
                 result.Clear();
                 try
                 {
-                    result.Add(ToExportPoint(curve.PointAtStart));
-                    result.Add(ToExportPoint(curve.PointAtEnd));
+                    result.Add(ToExportPoint(xform * curve.PointAtStart));
+                    result.Add(ToExportPoint(xform * curve.PointAtEnd));
                 }
                 catch
                 {
@@ -293,23 +296,23 @@ namespace RHINO2IFC
             return result;
         }
 
-        private static bool WriteAnnotationEntity(RhinoObject obj, string label, Dictionary<string, string> props, HashSet<string> propertyWhitelist, IfcWriter writer)
+        private static bool WriteAnnotationEntity(RhinoObject obj, string label, Dictionary<string, string> props, HashSet<string> propertyWhitelist, IfcWriter writer, Transform xform)
         {
             ExportPoint location;
             string textLabel = null;
             if (obj is TextObject textObj)
             {
-                location = ToExportPoint(textObj.TextGeometry.Plane.Origin);
+                location = ToExportPoint(xform * textObj.TextGeometry.Plane.Origin);
                 textLabel = textObj.TextGeometry.PlainText;
             }
             else if (obj is TextDotObject && obj.Geometry is TextDot dot)
             {
-                location = ToExportPoint(dot.Point);
+                location = ToExportPoint(xform * dot.Point);
                 textLabel = dot.Text;
             }
             else if (obj is PointObject point)
             {
-                location = ToExportPoint(point.PointGeometry.Location);
+                location = ToExportPoint(xform * point.PointGeometry.Location);
             }
             else
             {
@@ -322,7 +325,7 @@ namespace RHINO2IFC
         }
 
         private static ExportPoint ToExportPoint(Point3d p) => new ExportPoint(p.X, p.Y, p.Z);
-        private static ExportPoint ToExportPoint(Point3f p) => new ExportPoint(p.X, p.Y, p.Z);
+        private static ExportPoint ToExportPoint(Transform xform, Point3f p) => ToExportPoint(xform * new Point3d(p.X, p.Y, p.Z));
 
         private static string LabelFallback(RhinoObject obj, string typeName)
         {

@@ -82,7 +82,10 @@ namespace RHINO2IFC
                 using (var stream = asm.GetManifestResourceStream(logicalName))
                 {
                     if (stream == null) return null;
-                    return Image.FromStream(stream);
+                    // An image read from a stream needs that stream for as long as it is drawn, so
+                    // a copy that stands alone is kept.
+                    using (var image = Image.FromStream(stream))
+                        return new Bitmap(image);
                 }
             }
             catch

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text;
 
 namespace RHINO2IFC.Export
 {
@@ -111,9 +112,17 @@ namespace RHINO2IFC.Export
         private static string Esc(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
-            // STEP strings double a single quote to escape it, and line breaks are flattened to
-            // spaces so each entity stays on one buffered line.
-            return s.Replace("'", "''").Replace("\r", " ").Replace("\n", " ");
+            // STEP strings double a single quote and a backslash to escape them, and line breaks
+            // are flattened to spaces so each entity stays on one buffered line. Any other
+            // character outside printable ASCII is written as \X2\hhhh\X0\ (UTF-16, hex).
+            var sb = new StringBuilder();
+            foreach (char c in s.Replace("\r", " ").Replace("\n", " "))
+            {
+                if (c == '\'' || c == '\\') sb.Append(c).Append(c);
+                else if (c < 0x20 || c > 0x7E) sb.Append("\\X2\\").Append(((int)c).ToString("X4")).Append("\\X0\\");
+                else sb.Append(c);
+            }
+            return sb.ToString();
         }
 
         /// <summary>Writes the classic FILE_HEADER + project scaffolding. Call once, first.</summary>
@@ -337,7 +346,7 @@ namespace RHINO2IFC.Export
             string g;
             g = NewGuid(); local.Add("#" + relContained + "=IFCRELCONTAINEDINSPATIALSTRUCTURE('" + g + "',#7,$,$,(#" + annotation + "),#23);");
             // The text goes into the Description attribute, escaped like the other strings.
-            g = PartGuidOrNew(props); local.Add("#" + annotation + "=IFCANNOTATION('" + g + "',#7,'" + l + "','" + Esc(text) + "',$,#" + placement + ",#" + productShape + ",$);");
+            g = PartGuidOrNew(props); local.Add("#" + annotation + "=IFCANNOTATION('" + g + "',#7,'" + l + "','" + Esc(text) + "',$,#" + placement + ",#" + productShape + ");");
             local.Add("#" + placement + "=IFCLOCALPLACEMENT(#24,#" + axis + ");");
             local.Add("#" + axis + "=IFCAXIS2PLACEMENT3D(#" + origin + ",#" + zDir + ",#" + xDir + ");");
             local.Add("#" + origin + "=IFCCARTESIANPOINT((0.0000000,0.0000000,0.0000000));");

@@ -90,7 +90,7 @@ namespace Rhino.DocObjects
         internal RhinoDoc Doc;
         internal N.InstanceReferenceGeometry Reference;
 
-        /// <summary>The definition's members moved by this reference's transform; with true, nested blocks are expanded too.</summary>
+        /// <summary>The definition's members, each with the transform that places it; with true, nested blocks are expanded too.</summary>
         public void Explode(bool explodeNestedInstances, out RhinoObject[] pieces, out ObjectAttributes[] pieceAttributes, out Transform[] pieceTransforms)
         {
             var list = new List<RhinoObject>();

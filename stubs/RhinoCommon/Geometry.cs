@@ -34,6 +34,9 @@ namespace Rhino.Geometry
     public struct Transform
     {
         internal N.Transform Native;
+        public static Transform Identity => new Transform { Native = N.Transform.Identity };
+        public static Transform operator *(Transform a, Transform b) => new Transform { Native = a.Native * b.Native };
+        public static Point3d operator *(Transform m, Point3d p) => Point3d.From(m.Native * new N.Point3d(p.X, p.Y, p.Z));
     }
 
     public class GeometryBase

@@ -58,7 +58,7 @@ namespace Rhino
             foreach (var o in model.Objects) _byId[o.Attributes.ObjectId] = o;
             // The members of block definitions are reached through their instances only.
             foreach (var o in model.Objects.Where(o => !o.Attributes.IsInstanceDefinitionObject))
-                _objects.Add(Wrap(o, N.Geometry.Transform.Identity));
+                _objects.Add(Wrap(o));
         }
 
         /// <summary>Reads a .3dm file without showing it; null when it can't be read.</summary>
@@ -70,14 +70,9 @@ namespace Rhino
 
         public void Dispose() => _model?.Dispose();
 
-        private RhinoObject Wrap(N.FileIO.File3dmObject o, N.Geometry.Transform xform)
+        private RhinoObject Wrap(N.FileIO.File3dmObject o)
         {
             var geometry = o.Geometry;
-            if (!xform.IsIdentity)
-            {
-                geometry = geometry.Duplicate();
-                geometry.Transform(xform);
-            }
             var obj = RhinoObject.Create(geometry);
             obj.Id = o.Attributes.ObjectId;
             obj.ObjectType = (ObjectType)(int)geometry.ObjectType;
@@ -94,7 +89,7 @@ namespace Rhino
             return obj;
         }
 
-        /// <summary>The members of a block definition, moved by the reference's transform; nested blocks are expanded.</summary>
+        /// <summary>The members of a block definition as they stand in it, each with the reference's transform; nested blocks are expanded.</summary>
         internal void Explode(N.Geometry.InstanceReferenceGeometry reference, bool nested, List<RhinoObject> pieces, List<Transform> transforms)
         {
             var definition = _model.AllInstanceDefinitions.FirstOrDefault(d => d.Id == reference.ParentIdefId);
@@ -109,7 +104,7 @@ namespace Rhino
                     Explode(moved, true, pieces, transforms);
                     continue;
                 }
-                pieces.Add(Wrap(member, reference.Xform));
+                pieces.Add(Wrap(member));
                 transforms.Add(new Transform { Native = reference.Xform });
             }
         }
