@@ -18,7 +18,7 @@ namespace RHINO2IFC.Export
         /// so every later Alloc starts at #31. Writing entities before WriteHeader would reuse
         /// those ids.
         /// </summary>
-        private int _c1; // #id allocator (#1 = project is written first)
+        private int _lastId; // #id allocator (#1 = project is written first)
         private double _scale = 1.0; // model units -> meters
         private const string IfcB64Chars =
             "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz_$";
@@ -135,17 +135,16 @@ namespace RHINO2IFC.Export
             Lines.Add("HEADER;");
             // ifcProps must have at least two entries. Index 0 feeds the file description and
             // index 1 feeds the site name, and a shorter list throws.
-            var app = ifcProps[0].Split(';');
-            Lines.Add("FILE_DESCRIPTION(('" + Esc(Field(app, 1, "RHINO2IFC")) + "'), '2;1');");
+            var desc = ifcProps[0].Split(';');
+            Lines.Add("FILE_DESCRIPTION(('" + Esc(Field(desc, 1, "RHINO2IFC")) + "'), '2;1');");
             Lines.Add("FILE_NAME('Export_V1','" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture) + "',(''),('',''),'','RHINO2IFC','');");
             Lines.Add("FILE_SCHEMA(('IFC2X3'));");
             Lines.Add("ENDSEC;");
             Lines.Add("DATA;");
 
-            string g;
             // The project references #7, #13 and #15, which are written after it. STEP permits
             // forward references, so the order within DATA is free.
-            g = NewGuid(); Lines.Add("#1=IFCPROJECT('" + g + "',#7,'',$,$,$,$,(#15),#13);");
+            Lines.Add("#1=IFCPROJECT('" + NewGuid() + "',#7,'',$,$,$,$,(#15),#13);");
             Lines.Add("#2=IFCPERSON($,'unknown','user',$,$,$,$,$);");
             Lines.Add("#3=IFCORGANIZATION($,'unknown','organization',$,$);");
             Lines.Add("#4=IFCPERSONANDORGANIZATION(#2,#3,$);");
@@ -167,20 +166,18 @@ namespace RHINO2IFC.Export
             Lines.Add("#20=IFCDIRECTION((0.0000000,1.0000000));");
             Lines.Add("#21=IFCGEOMETRICREPRESENTATIONSUBCONTEXT('FootPrint','Model',*,*,*,*,#15,$,.MODEL_VIEW.,$);");
             Lines.Add("#22=IFCGEOMETRICREPRESENTATIONSUBCONTEXT('Body','Model',*,*,*,*,#15,$,.MODEL_VIEW.,$);");
-            var np = ifcProps[1].Split(';');
-            g = NewGuid();
-            Lines.Add("#23=IFCSITE('" + g + "',#7,'" + Esc(Field(np, 1, "Site")) + "','',$,#24,$,$,.ELEMENT.,$,$,0.0000000,$,#29);");
+            var site = ifcProps[1].Split(';');
+            Lines.Add("#23=IFCSITE('" + NewGuid() + "',#7,'" + Esc(Field(site, 1, "Site")) + "','',$,#24,$,$,.ELEMENT.,$,$,0.0000000,$,#29);");
             Lines.Add("#24=IFCLOCALPLACEMENT($,#25);");
             Lines.Add("#25=IFCAXIS2PLACEMENT3D(#26,#27,#28);");
             Lines.Add("#26=IFCCARTESIANPOINT((0.0000000,0.0000000,0.0000000));");
             Lines.Add("#27=IFCDIRECTION((0.0000000,0.0000000,1.0000000));");
             Lines.Add("#28=IFCDIRECTION((1.0000000,0.0000000,0.0000000));");
             Lines.Add("#29=IFCPOSTALADDRESS($,$,$,$,(''),$,'','','','');");
-            g = NewGuid();
-            Lines.Add("#30=IFCRELAGGREGATES('" + g + "',#7,$,$,#1,(#23));");
+            Lines.Add("#30=IFCRELAGGREGATES('" + NewGuid() + "',#7,$,$,#1,(#23));");
             // Must match the last hard-coded id above. Adding a header entity means raising this
             // value, or Alloc will hand out duplicate ids.
-            _c1 = 30;
+            _lastId = 30;
         }
 
         /// <summary>Writes the END marker.</summary>
@@ -213,10 +210,9 @@ namespace RHINO2IFC.Export
             int shapeRep = Alloc(); int brep = Alloc(); int bodyStyledItem = Alloc(); int bodyStyleAssign = Alloc();
             int bodySurfaceStyle = Alloc(); int bodyRendering = Alloc(); int bodyColour = Alloc();
 
-            string g;
-            g = NewGuid(); local.Add("#" + relContained + "=IFCRELCONTAINEDINSPATIALSTRUCTURE('" + g + "',#7,$,$,(#" + proxy + "),#23);");
-            g = PartGuidOrNew(props); local.Add("#" + proxy + "=IFCBUILDINGELEMENTPROXY('" + g + "',#7,'" + l + "','',$,#" + placement + ",#" + productShape + "," + gpl + ",.ELEMENT.);");
-            g = NewGuid(); local.Add("#" + relMaterial + "=IFCRELASSOCIATESMATERIAL('" + g + "',#7,$,$,(#" + proxy + "),#" + layerSet + ");");
+            local.Add("#" + relContained + "=IFCRELCONTAINEDINSPATIALSTRUCTURE('" + NewGuid() + "',#7,$,$,(#" + proxy + "),#23);");
+            local.Add("#" + proxy + "=IFCBUILDINGELEMENTPROXY('" + PartGuidOrNew(props) + "',#7,'" + l + "','',$,#" + placement + ",#" + productShape + "," + gpl + ",.ELEMENT.);");
+            local.Add("#" + relMaterial + "=IFCRELASSOCIATESMATERIAL('" + NewGuid() + "',#7,$,$,(#" + proxy + "),#" + layerSet + ");");
             local.Add("#" + layerSet + "=IFCMATERIALLAYERSET((#" + layer + "),'RHINO2IFC Material Layer Set');");
             // The layer thickness is a constant and does not depend on the solid's geometry.
             local.Add("#" + layer + "=IFCMATERIALLAYER(#" + material + ",2.0440004,$);");
@@ -311,9 +307,8 @@ namespace RHINO2IFC.Export
             int[] pts = new int[points.Count];
             for (int i = 0; i < points.Count; i++) pts[i] = Alloc();
 
-            string g;
-            g = NewGuid(); local.Add("#" + relContained + "=IFCRELCONTAINEDINSPATIALSTRUCTURE('" + g + "',#7,$,$,(#" + proxy + "),#23);");
-            g = PartGuidOrNew(props); local.Add("#" + proxy + "=IFCBUILDINGELEMENTPROXY('" + g + "',#7,'" + l + "','',$,#" + placement + ",#" + productShape + "," + gpl + ",.ELEMENT.);");
+            local.Add("#" + relContained + "=IFCRELCONTAINEDINSPATIALSTRUCTURE('" + NewGuid() + "',#7,$,$,(#" + proxy + "),#23);");
+            local.Add("#" + proxy + "=IFCBUILDINGELEMENTPROXY('" + PartGuidOrNew(props) + "',#7,'" + l + "','',$,#" + placement + ",#" + productShape + "," + gpl + ",.ELEMENT.);");
 
             local.Add("#" + placement + "=IFCLOCALPLACEMENT(#24,#" + axis + ");");
             local.Add("#" + axis + "=IFCAXIS2PLACEMENT3D(#" + origin + ",#" + zDir + ",#" + xDir + ");");
@@ -343,10 +338,9 @@ namespace RHINO2IFC.Export
             int relContained = Alloc(), annotation = Alloc(), placement = Alloc(), axis = Alloc(), origin = Alloc();
             int zDir = Alloc(), xDir = Alloc(), productShape = Alloc(), shapeRep = Alloc(), point = Alloc();
 
-            string g;
-            g = NewGuid(); local.Add("#" + relContained + "=IFCRELCONTAINEDINSPATIALSTRUCTURE('" + g + "',#7,$,$,(#" + annotation + "),#23);");
+            local.Add("#" + relContained + "=IFCRELCONTAINEDINSPATIALSTRUCTURE('" + NewGuid() + "',#7,$,$,(#" + annotation + "),#23);");
             // The text goes into the Description attribute, escaped like the other strings.
-            g = PartGuidOrNew(props); local.Add("#" + annotation + "=IFCANNOTATION('" + g + "',#7,'" + l + "','" + Esc(text) + "',$,#" + placement + ",#" + productShape + ");");
+            local.Add("#" + annotation + "=IFCANNOTATION('" + PartGuidOrNew(props) + "',#7,'" + l + "','" + Esc(text) + "',$,#" + placement + ",#" + productShape + ");");
             local.Add("#" + placement + "=IFCLOCALPLACEMENT(#24,#" + axis + ");");
             local.Add("#" + axis + "=IFCAXIS2PLACEMENT3D(#" + origin + ",#" + zDir + ",#" + xDir + ");");
             local.Add("#" + origin + "=IFCCARTESIANPOINT((0.0000000,0.0000000,0.0000000));");
@@ -360,7 +354,7 @@ namespace RHINO2IFC.Export
             Lines.AddRange(local);
         }
 
-        private int Alloc() { return ++_c1; }
+        private int Alloc() { return ++_lastId; }
 
         // Emits IfcPresentationLayerAssignment('RHINO2IFC',$,(#<shapeRepId>),$)
         // plus an IfcPropertySet of the part's properties as IfcPropertySingleValue.
@@ -372,7 +366,7 @@ namespace RHINO2IFC.Export
             // key, while an empty whitelist exports none.
             var keys = (propertyWhitelist != null
                 ? props.Keys.Where(k => propertyWhitelist.Contains(k))
-                : (IEnumerable<string>)props.Keys).ToList();
+                : props.Keys).ToList();
             // Returning before any Alloc means no ids are used up when no properties survive the
             // filter.
             if (keys.Count == 0) return;
@@ -383,10 +377,8 @@ namespace RHINO2IFC.Export
             for (int i = 0; i < keys.Count; i++) singleVals[i] = Alloc();
 
             local.Add("#" + palayer + "=IFCPRESENTATIONLAYERASSIGNMENT('RHINO2IFC',$,(#" + shapeRepId + "),$);");
-            string g = NewGuid();
-            local.Add("#" + pset + "=IFCRELDEFINESBYPROPERTIES('" + g + "',#7,$,$,(#" + ownerId + "),#" + psetdef + ");");
-            g = NewGuid();
-            local.Add("#" + psetdef + "=IFCPROPERTYSET('" + g + "',#7,'Properties',$,(" + string.Join(",", singleVals.Select(i => "#" + i)) + "));");
+            local.Add("#" + pset + "=IFCRELDEFINESBYPROPERTIES('" + NewGuid() + "',#7,$,$,(#" + ownerId + "),#" + psetdef + ");");
+            local.Add("#" + psetdef + "=IFCPROPERTYSET('" + NewGuid() + "',#7,'Properties',$,(" + string.Join(",", singleVals.Select(i => "#" + i)) + "));");
             for (int i = 0; i < keys.Count; i++)
                 local.Add("#" + singleVals[i] + "=IFCPROPERTYSINGLEVALUE('" + Esc(keys[i]) + "','',IFCLABEL('" + Esc(props[keys[i]]) + "'),$);");
         }
