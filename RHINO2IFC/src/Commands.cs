@@ -8,7 +8,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Input;
-using AppCatalog = RHINO2IFC.EntityCatalog;
 using AppExport = RHINO2IFC.Export;
 
 namespace RHINO2IFC
@@ -49,7 +48,7 @@ namespace RHINO2IFC
         /// </summary>
         private static string OutputFolder
         {
-            get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Talledex RHINO2IFC", "Output"); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Talledex RHINO2IFC", "Output"); }
         }
 
         private static MainWindow _mainWindow;
@@ -73,20 +72,20 @@ namespace RHINO2IFC
                 return;
 
             ObjRef[] picked;
-            // Casting -1 to ObjectType sets every flag bit, so any object type can be picked. A
-            // failed or empty pick exports nothing, and nothing is logged.
-            if (Rhino.Input.RhinoGet.GetMultipleObjects("Select objects to export to IFC", false, (ObjectType)(-1), out picked) != Rhino.Commands.Result.Success
+            // Any object type can be picked. A failed or empty pick exports nothing, and nothing is
+            // logged.
+            if (RhinoGet.GetMultipleObjects("Select objects to export to IFC", false, ObjectType.AnyObject, out picked) != Result.Success
                 || picked == null || picked.Length == 0)
             {
                 return; // nothing picked → nothing to export
             }
             // Refs that resolve to no object are dropped so the export engine never gets nulls.
             // The list can still end up empty.
-            var candidates = System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(picked, r => r.Object()), o => o != null).ToList();
+            var candidates = picked.Select(r => r.Object()).Where(o => o != null).ToList();
 
             // A document that was never saved has no path. Its outputs use the stem "Untitled"
             // only when UseOriginalFilename is on; otherwise the timestamp naming applies.
-            var baseName = string.IsNullOrEmpty(doc.Path) ? "Untitled" : System.IO.Path.GetFileNameWithoutExtension(doc.Path);
+            var baseName = string.IsNullOrEmpty(doc.Path) ? "Untitled" : Path.GetFileNameWithoutExtension(doc.Path);
             RunExportAndReport(doc, candidates, null, baseName);
         }
 
@@ -118,19 +117,19 @@ namespace RHINO2IFC
                 return;
 
             // 1) Qué escanear: la selección activa (Enter = usar el documento entero).
-            Rhino.Commands.Result r = Rhino.Input.RhinoGet.GetMultipleObjects("Select objects to scan for types (Enter = scan the whole document)", true,
-                (ObjectType)(-1), out ObjRef[] picked);
-            if (r != Rhino.Commands.Result.Success && r != Rhino.Commands.Result.Nothing)
+            Result r = RhinoGet.GetMultipleObjects("Select objects to scan for types (Enter = scan the whole document)", true,
+                ObjectType.AnyObject, out ObjRef[] picked);
+            if (r != Result.Success && r != Result.Nothing)
                 return; // cancelled
             // Result.Nothing (Enter with nothing picked) and an empty pick both fall back to
             // scanning every object in the document. Refs whose object cannot be resolved are
             // dropped.
-            IEnumerable<RhinoObject> objs = (r == Rhino.Commands.Result.Success && picked != null && picked.Length > 0)
+            IEnumerable<RhinoObject> objs = (r == Result.Success && picked != null && picked.Length > 0)
                 ? picked.Select(p => p.Object()).Where(o => o != null)
                 : doc.Objects;
 
             // 2) Agrupar por tipo.
-            var found = AppCatalog.Scan(objs);
+            var found = EntityCatalog.Scan(objs);
             if (found.Count == 0)
             {
                 Log("RHINO2IFC: no objects found to scan.");
@@ -176,7 +175,7 @@ namespace RHINO2IFC
                     return;
                 files = ofd.FileNames;
             }
-            RunBatchOnFiles(files, null, out int okMulti, out int failMulti);
+            RunBatchOnFiles(files, out int okMulti, out int failMulti);
             Log($"RHINO2IFC (batch): done — {okMulti} model(s) exported, {failMulti} failure(s).");
         }
 
@@ -200,7 +199,7 @@ namespace RHINO2IFC
             List<string> modelFiles;
             // The scan is recursive. An access error in any subfolder aborts the whole scan, and
             // it is logged.
-            try { modelFiles = System.IO.Directory.GetFiles(rootFolder, "*.3dm", System.IO.SearchOption.AllDirectories).ToList(); }
+            try { modelFiles = Directory.GetFiles(rootFolder, "*.3dm", SearchOption.AllDirectories).ToList(); }
             catch (Exception exDir) { Log("RHINO2IFC: failed to scan the folder — " + exDir.Message); return; }
             if (modelFiles.Count == 0)
             {
@@ -246,7 +245,7 @@ namespace RHINO2IFC
             string content;
             // Read errors are logged and nothing is installed. Install gets the raw text, and its
             // result status is logged whether or not it succeeded.
-            try { content = System.IO.File.ReadAllText(src); }
+            try { content = File.ReadAllText(src); }
             catch (Exception ex)
             {
                 Log($"RHINO2IFC: could not read {src} — {ex.Message}");
@@ -261,7 +260,7 @@ namespace RHINO2IFC
 
         private static void RunExportAndReport(RhinoDoc doc, List<RhinoObject> objs, string suffix, string baseName)
         {
-            TryLoadCommonConfig(out var meshSettings, out var typeSettings, out var ifcProps);
+            LoadCommonConfig(out var meshSettings, out var typeSettings, out var ifcProps);
             var propWhitelist = AppExport.PropertiesSettings.Load().PropertyWhitelist;
             // The folder is created before the paths are built and before the export writes to
             // them.
@@ -286,10 +285,10 @@ namespace RHINO2IFC
         /// Cuenta los exportados y los fallidos en totalOk/totalFail. <paramref name="onProgress"/> es opcional
         /// y recibe una línea por modelo.
         /// </summary>
-        private static void RunBatchOnFiles(IEnumerable<string> modelFiles, object unused, out int totalOk, out int totalFail, Action<string> onProgress = null)
+        private static void RunBatchOnFiles(IEnumerable<string> modelFiles, out int totalOk, out int totalFail, Action<string> onProgress = null)
         {
             totalOk = 0; totalFail = 0;
-            TryLoadCommonConfig(out var meshSettings, out var typeSettings, out var ifcProps);
+            LoadCommonConfig(out var meshSettings, out var typeSettings, out var ifcProps);
             var propWhitelist = AppExport.PropertiesSettings.Load().PropertyWhitelist;
             // Limits are read once per batch, so installing a licence mid-batch does not change
             // this run.
@@ -299,7 +298,7 @@ namespace RHINO2IFC
             foreach (var modelPath in modelFiles)
             {
                 n++;
-                string baseName = System.IO.Path.GetFileNameWithoutExtension(modelPath);
+                string baseName = Path.GetFileNameWithoutExtension(modelPath);
                 // n counts every file, including skipped ones. With a limit of 3, the 4th and
                 // later files are skipped and counted as failures, so the user still sees them in
                 // totalFail. Files are taken in the order given.
@@ -350,14 +349,14 @@ namespace RHINO2IFC
             }
         }
 
-        private static void TryLoadCommonConfig(out AppExport.MeshSettings meshSettings, out EntityTypeSettings typeSettings, out List<string> ifcProps)
+        private static void LoadCommonConfig(out AppExport.MeshSettings meshSettings, out EntityTypeSettings typeSettings, out List<string> ifcProps)
         {
             meshSettings = AppExport.MeshSettings.Load();
             typeSettings = EntityTypeSettings.Load();
             // These are the built-in defaults, used when IfcProperties.csv is missing or has fewer
             // than 4 lines. A file that cannot be read throws to the caller.
             ifcProps = new List<string> { "desc;Talledex RHINO2IFC export", "site;Site", "building;", "storey;" };
-            string configPath = System.IO.Path.Combine(AppExport.MeshSettings.ConfigFolder, "IfcProperties.csv");
+            string configPath = Path.Combine(AppExport.MeshSettings.ConfigFolder, "IfcProperties.csv");
             if (File.Exists(configPath))
             {
                 var loaded = File.ReadAllLines(configPath).ToList();
@@ -390,9 +389,9 @@ namespace RHINO2IFC
                 string ts = DateTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture);
                 stem = "RHINO2IFC_" + (string.IsNullOrEmpty(suffix) ? ts : $"{suffix}_{ts}");
             }
-            ifcPath = System.IO.Path.Combine(OutputFolder, stem + ".ifc");
-            objPath = System.IO.Path.Combine(OutputFolder, stem + ".obj");
-            mtlPath = System.IO.Path.Combine(OutputFolder, stem + ".mtl");
+            ifcPath = Path.Combine(OutputFolder, stem + ".ifc");
+            objPath = Path.Combine(OutputFolder, stem + ".obj");
+            mtlPath = Path.Combine(OutputFolder, stem + ".mtl");
         }
         #endregion
 
@@ -688,7 +687,7 @@ namespace RHINO2IFC
                     // done is counted in the callback, which runs once per model, including
                     // skipped and failed ones. The label therefore reaches selected.Count at the
                     // end.
-                    RunBatchOnFiles(selected, null, out int totalCountOk, out int totalCountFail, msg =>
+                    RunBatchOnFiles(selected, out int totalCountOk, out int totalCountFail, msg =>
                     {
                         done++;
                         lblStatus.Text = $"{done}/{selected.Count} — {msg}";

@@ -12,11 +12,11 @@ namespace Rhino.DocObjects
 {
     /// <summary>Same values as Rhino's object types.</summary>
     [Flags]
-    public enum ObjectType
+    public enum ObjectType : uint
     {
         None = 0, Point = 1, PointSet = 2, Curve = 4, Surface = 8, Brep = 0x10, Mesh = 0x20, Light = 0x100,
         Annotation = 0x200, InstanceDefinition = 0x800, InstanceReference = 0x1000, TextDot = 0x2000, Detail = 0x8000,
-        Hatch = 0x10000, SubD = 0x40000, ClipPlane = 0x20000000, Extrusion = 0x40000000,
+        Hatch = 0x10000, SubD = 0x40000, ClipPlane = 0x20000000, Extrusion = 0x40000000, AnyObject = 0xFFFFFFFF,
     }
 
     public class ObjectAttributes

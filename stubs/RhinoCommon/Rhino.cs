@@ -75,7 +75,7 @@ namespace Rhino
             var geometry = o.Geometry;
             var obj = RhinoObject.Create(geometry);
             obj.Id = o.Attributes.ObjectId;
-            obj.ObjectType = (ObjectType)(int)geometry.ObjectType;
+            obj.ObjectType = (ObjectType)geometry.ObjectType;
             var a = o.Attributes;
             var color = a.ColorSource == N.DocObjects.ObjectColorSource.ColorFromObject
                 ? a.ObjectColor
