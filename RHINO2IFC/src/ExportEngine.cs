@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Windows.Forms;
@@ -146,7 +145,7 @@ namespace RHINO2IFC
                     if (obj is InstanceObject instance)
                     {
                         RhinoObject[] parts;
-                        Rhino.DocObjects.ObjectAttributes[] childAttrs;
+                        ObjectAttributes[] childAttrs;
                         Transform[] childTransforms;
                         instance.Explode(true, out parts, out childAttrs, out childTransforms);
                         var anyExported = false;
@@ -173,11 +172,11 @@ namespace RHINO2IFC
 
         private static bool WriteSolidEntity(RhinoDoc doc, RhinoObject obj, string label, Dictionary<string, string> props, MeshSettings settings, HashSet<string> propertyWhitelist, IfcWriter writer, ObjWriter objWriter, Transform xform)
         {
-            Color color;
-            // The fallback colour is a neutral mid grey, RGB 180,180,180, used when the draw
-            // colour cannot be resolved.
-            try { color = obj.Attributes.DrawColor(doc); } catch { color = Color.FromArgb(255, 180, 180, 180); }
-            var exportColor = new ExportColor(color.R, color.G, color.B);
+            ExportColor exportColor;
+            // The fallback colour is a neutral mid grey, used when the draw colour cannot be
+            // resolved.
+            try { var color = obj.Attributes.DrawColor(doc); exportColor = new ExportColor(color.R, color.G, color.B); }
+            catch { exportColor = ExportColor.DefaultGray; }
 
             Mesh[] meshes;
             if (obj is MeshObject meshObject)
@@ -210,10 +209,9 @@ namespace RHINO2IFC
                 {
                     var f = mesh.Faces[i];
                     // Quads keep four vertices; triangles give three-point faces.
-                    var quad = f.IsQuad
+                    faces.Add(f.IsQuad
                         ? new[] { ToExportPoint(xform, mesh.Vertices[f.A]), ToExportPoint(xform, mesh.Vertices[f.B]), ToExportPoint(xform, mesh.Vertices[f.C]), ToExportPoint(xform, mesh.Vertices[f.D]) }
-                        : new[] { ToExportPoint(xform, mesh.Vertices[f.A]), ToExportPoint(xform, mesh.Vertices[f.B]), ToExportPoint(xform, mesh.Vertices[f.C]) };
-                    faces.Add(quad);
+                        : new[] { ToExportPoint(xform, mesh.Vertices[f.A]), ToExportPoint(xform, mesh.Vertices[f.B]), ToExportPoint(xform, mesh.Vertices[f.C]) });
                 }
             }
 
@@ -330,7 +328,7 @@ namespace RHINO2IFC
         private static string LabelFallback(RhinoObject obj, string typeName)
         {
             if (!string.IsNullOrWhiteSpace(obj.Attributes.Name)) return obj.Attributes.Name;
-            if (obj.Id != System.Guid.Empty) return obj.Id.ToString();
+            if (obj.Id != Guid.Empty) return obj.Id.ToString();
             return typeName;
         }
 
